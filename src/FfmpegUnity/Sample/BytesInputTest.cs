@@ -59,6 +59,10 @@ namespace FfmpegUnity.Sample
                     }
                 }
             }
+            // The last region, from the last start code to the end of the file.
+            byte[] lastRegion = new byte[bytes.Length - startBytesPos];
+            System.Array.Copy(bytes, startBytesPos, lastRegion, 0, lastRegion.Length);
+            ToCommand.AddInputBytes(lastRegion);
         }
     }
 }
