@@ -218,8 +218,10 @@ namespace MascotGirlClient
         /// </summary>
         private IEnumerator sendMessage(string message, bool isVoiceInput)
         {
-            // Cleared here and set again only by Update once the whole reply text is on screen.
+            // Cleared here and set again by Update once the whole reply text is on screen, or on an
+            // error; the last reply's text is dropped so that Update cannot set it early.
             textFinished_ = false;
+            message_ = null;
             changeInteractables(false);
 
             string url = HttpUrl;
@@ -244,9 +246,8 @@ namespace MascotGirlClient
                 if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError)
                 {
                     Debug.LogError(request.error);
-                    // Breaking out on error leaves textFinished_ false and the controls disabled,
-                    // so no further message can be sent or dictated.
-                    yield break;
+                    // On error the controls come back as after a shown reply.
+                    goto finish;
                 }
                 else
                 {
@@ -254,7 +255,7 @@ namespace MascotGirlClient
                     if (!result.success)
                     {
                         Debug.LogError("Response error.");
-                        yield break;
+                        goto finish;
                     }
                 }
 
@@ -269,7 +270,7 @@ namespace MascotGirlClient
                         if (recvRequest.result == UnityWebRequest.Result.ConnectionError || recvRequest.result == UnityWebRequest.Result.ProtocolError)
                         {
                             Debug.LogError(recvRequest.error);
-                            yield break;
+                            goto finish;
                         }
                         else
                         {
@@ -325,6 +326,8 @@ namespace MascotGirlClient
                     yield return null;
                 }
 
+            finish:
+                textFinished_ = true;
                 MessageInputField.text = "";
                 if (!isVoiceInput)
                 {
