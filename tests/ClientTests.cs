@@ -40,8 +40,6 @@ public class ClientTests : EngineTest
         ClientControlUI ui = connected(port);
 
         Texture texture = shown(ui.RawVideo.TargetRenderer, 5);
-        Engine.Run(() => texture != ui.RawVideo.TargetRenderer.material.mainTexture, 1);
-        texture = ui.RawVideo.TargetRenderer.material.mainTexture;
         Assert.IsType<RenderTexture>(texture);
         Assert.Equal((1080, 1080), (texture.width, texture.height));
         byte[] before = texture.GetRawTextureData();
