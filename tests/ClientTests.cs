@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using MascotGirlClient;
 using UnityCommandLineParser;
 using UnityEngine;
@@ -36,7 +38,7 @@ public class ClientTests : EngineTest
     public void ConnectLocalShowsTheMovingPictureUpscaledToTheScreenHeight()
     {
         int port = freePort();
-        serve(port);
+        CompanionServer server = serve(port);
         ClientControlUI ui = connected(port);
 
         Texture texture = shown(ui.RawVideo.TargetRenderer, 5);
@@ -46,6 +48,29 @@ public class ClientTests : EngineTest
         Engine.Run(null, 0.2);
         Assert.NotEqual(before, texture.GetRawTextureData());
         Assert.False(ui.ConnectButton.interactable);
+
+        server.Dispose();
+        Assert.True(Engine.Run(() => ui.ConnectButton.interactable, 5));
+    }
+
+    [Fact]
+    public void LocalSoundIsPaddedWithSilenceAndStopsWhileThePipeIsQuiet()
+    {
+        using var pipe = new NamedPipeServerStream("mascot_pipe", PipeDirection.Out, 1);
+        var audio = new GameObject("RawAudio").AddComponent<RawAudio>();
+        Task connecting = pipe.WaitForConnectionAsync();
+        audio.StartPlayer();
+        connecting.Wait();
+        pipe.Write(new byte[] { 0x00, 0x40 });
+
+        var data = new float[4];
+        MethodInfo play = typeof(RawAudio).GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.NonPublic);
+        Assert.True(Task.Run(() =>
+        {
+            while (data[0] == 0) play.Invoke(audio, new object[] { data, 2 });
+        }).Wait(5000));
+        Assert.Equal(new[] { 0.5f, 0.5f, 0f, 0f }, data);
+        Assert.True(Task.Run(() => Object.Destroy(audio)).Wait(5000));
     }
 
     [Fact]

@@ -35,8 +35,9 @@ namespace MascotGirlClient
         private string message_;
         private float messageStartTime_;
         private float messageEndTime_;
-        private bool audioWait_ = false;
-        private bool audioDetect_ = false;
+        // Set on the audio thread and read by Update; volatile keeps their writes in order.
+        private volatile bool audioWait_ = false;
+        private volatile bool audioDetect_ = false;
         private bool isVoiceInput_ = false;
         private bool textFinished_ = true;
         private int prevMessageLength_ = 0;
@@ -282,8 +283,8 @@ namespace MascotGirlClient
                                 if (first)
                                 {
                                     MessageText.text = "";
-                                    audioWait_ = true;
                                     audioDetect_ = false;
+                                    audioWait_ = true;
                                     messageStartTime_ = 0.0f;
                                     prevMessageLength_ = 0;
                                     first = false;
@@ -411,14 +412,14 @@ namespace MascotGirlClient
 
         /// <summary>
         /// Called from the audio thread; it only flips flags, and Update reads them on the main
-        /// thread.
+        /// thread. audioDetect_ is set first, so Update never sees the wait over without it.
         /// </summary>
         public void AudioDetect()
         {
             if (audioWait_)
             {
-                audioWait_ = false;
                 audioDetect_ = true;
+                audioWait_ = false;
             }
         }
 
@@ -446,6 +447,10 @@ namespace MascotGirlClient
 
         private void OnDestroy()
         {
+            if (dictationRecognizer_ != null)
+            {
+                dictationRecognizer_.Dispose();
+            }
         }
     }
 }

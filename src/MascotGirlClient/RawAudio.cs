@@ -18,19 +18,27 @@ namespace MascotGirlClient
         bool isExit_;
 
         /// <summary>
-        /// Reader thread; ReadInt16 blocks on the pipe, so shutdown waits for the next sample or
-        /// for the end of the stream.
+        /// Reader thread; ReadInt16 blocks on the pipe outside the lock, and the thread ends at the
+        /// end of the stream or when OnDestroy closes the reader.
         /// </summary>
         private void mainThread()
         {
-            while(reader_ != null && !isExit_)
+            try
             {
-                lock(bufferList_)
+                while(reader_ != null && !isExit_)
                 {
                     // Scales signed 16-bit samples to roughly [-1, 1), for example 16384 becoming
                     // 0.5.
-                    bufferList_.Add(reader_.ReadInt16() / (float)0x8000);
+                    float sample = reader_.ReadInt16() / (float)0x8000;
+                    lock(bufferList_)
+                    {
+                        bufferList_.Add(sample);
+                    }
                 }
+            }
+            catch (System.Exception e) when (e is IOException || e is System.ObjectDisposedException)
+            {
+                // The server closed the pipe, or OnDestroy closed the reader.
             }
         }
 
@@ -82,14 +90,14 @@ namespace MascotGirlClient
         }
 
         /// <summary>
-        /// The thread is joined before the reader is closed, so it never reads from a disposed
-        /// reader.
+        /// Closing the reader ends a read that waits for the pipe, so the thread can be joined.
         /// </summary>
         private void OnDestroy()
         {
             isExit_ = true;
             if (thread_ != null)
             {
+                reader_.Close();
                 thread_.Join();
                 thread_ = null;
             }

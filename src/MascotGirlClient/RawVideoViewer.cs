@@ -57,17 +57,33 @@ namespace MascotGirlClient
             {
                 return;
             }
-            tex2.LoadRawTextureData(reader_.ReadBytes(VIDEO_SIZE * VIDEO_SIZE * 4));
+            byte[] frame = reader_.ReadBytes(VIDEO_SIZE * VIDEO_SIZE * 4);
+            if (frame.Length < VIDEO_SIZE * VIDEO_SIZE * 4)
+            {
+                // The server closed the pipe: the view stops, and connecting is offered again.
+                reader_.Close();
+                reader_ = null;
+                if (tex2Temporary)
+                {
+                    Destroy(tex2);
+                }
+                return;
+            }
+            tex2.LoadRawTextureData(frame);
             tex2.Apply();
 
             // Upscales only when the screen is taller than the source; the target is replaced by a
-            // screen-height square RenderTexture the first time.
+            // screen-height square RenderTexture the first time, which this component then owns.
             if (Screen.height > tex2.height && PlayerPrefs.GetInt("mascotgirl_anime4K", 1) != 0)
             {
                 if (!(TargetTexture is RenderTexture))
                 {
-                    Destroy(TargetTexture);
+                    if (targetTextureGenerate_)
+                    {
+                        Destroy(TargetTexture);
+                    }
                     TargetTexture = new RenderTexture(Screen.height, Screen.height, 0);
+                    targetTextureGenerate_ = true;
                 }
                 uAnime4K.ImageFilter.Upscale_A_Fast(tex2, TargetTexture as RenderTexture);
                 if (tex2Temporary)

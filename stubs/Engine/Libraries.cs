@@ -141,6 +141,8 @@ namespace UnityEngine.Windows.Speech
             if (listening_ == this) listening_ = null;
         }
 
+        public void Dispose() => Stop();
+
         /// <summary>Host side, on the loop's thread: a phrase heard; only a running recognizer gets it.</summary>
         public static void Hear(string text) => listening_?.DictationResult?.Invoke(text, ConfidenceLevel.High);
     }
