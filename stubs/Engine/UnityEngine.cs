@@ -269,7 +269,7 @@ namespace UnityEngine
     {
         public static int targetFrameRate = -1;
         public static string streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "MascotGirlClient");
+        public static string persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "MascotGirlClient");
         public static void Quit() => Engine.quit = true;
     }
 
