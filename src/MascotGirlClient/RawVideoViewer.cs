@@ -45,7 +45,7 @@ namespace MascotGirlClient
             // A RenderTexture target cannot take raw bytes, so a temporary Texture2D receives the
             // frame and is destroyed afterwards.
             bool tex2Temporary = TargetTexture is RenderTexture;
-            if (TargetTexture is RenderTexture)
+            if (tex2Temporary)
             {
                 tex2 = new Texture2D(VIDEO_SIZE, VIDEO_SIZE, TextureFormat.RGBA32, false);
             }
