@@ -196,8 +196,7 @@ namespace MascotGirlClient
                         else
                         {
                             string hostname = url.Replace("http://", "").Replace("https://", "").Split('/')[0].Split(':')[0];
-                            string inputPath = result.protocol + "://" + hostname + ":" + result.port.ToString() + result.url;
-                            Ffplay.InputPath = inputPath;
+                            Ffplay.InputPath = result.protocol + "://" + hostname + ":" + result.port.ToString() + result.url;
                         }
                         Ffplay.Play();
                     }

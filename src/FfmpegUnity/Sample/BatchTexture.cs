@@ -43,8 +43,7 @@ namespace FfmpegUnity.Sample
                 }
 
                 // 1フレーム取得したのでそのまま出力
-                var videoTex = videoTexture.VideoTexture;
-                yield return writeCommand.WriteTexture(videoTex);
+                yield return writeCommand.WriteTexture(videoTexture.VideoTexture);
                 ++frameCount;
             }
 
