@@ -381,8 +381,8 @@ namespace MascotGirlClient
 
                 // Counts text elements rather than chars so that surrogate pairs and combining
                 // marks are never split.
-                var st = new StringInfo(message_);
-                int len = st.LengthInTextElements;
+                var messageInfo = new StringInfo(message_);
+                int len = messageInfo.LengthInTextElements;
                 // The factor 0.99 and the +1 show at least one element at once and the full text
                 // just before the end; for example 20 elements, 1.5 s into 3 s gives 10.
                 int length = (int)((len * (Time.time - messageStartTime_) / messageEndTime_) * 0.99f) + 1;
@@ -391,7 +391,7 @@ namespace MascotGirlClient
                 {
                     if (length < len)
                     {
-                        MessageText.text = st.SubstringByTextElements(0, length);
+                        MessageText.text = messageInfo.SubstringByTextElements(0, length);
                         prevMessageLength_ = length;
                     }
                     else
