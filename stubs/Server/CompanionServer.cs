@@ -191,7 +191,7 @@ public sealed class CompanionServer : IDisposable
     {
         while (!stopped_)
         {
-            ffmpeg_ = Process.Start("ffmpeg", "-nostdin -hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -c:v mpeg2video -c:a mp2 -f mpegts tcp://localhost:" + streamPort_ + "?listen=1");
+            ffmpeg_ = Process.Start("ffmpeg", "-nostdin -hide_banner -loglevel error -re -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=" + SAMPLE_RATE + " -c:v mpeg2video -c:a mp2 -f mpegts tcp://localhost:" + streamPort_ + "?listen=1");
             ffmpeg_.WaitForExit();
         }
     }
