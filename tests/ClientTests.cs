@@ -9,7 +9,7 @@ using UnityCommandLineParser;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The client's jobs, through the scene and the typed lines that the player joins.</summary>
+/// <summary>What the client does, through the scene and the typed lines that the player joins.</summary>
 public class ClientTests : EngineTest
 {
     /// <summary>Starts the client scene and types the lines once its Start has run.</summary>
